@@ -191,6 +191,7 @@ namespace SolreTor
             bool go = false;
             t.Tick += (s, e) => { left--; l.Text = Logic.Countdown(a, left); if (left <= 0) { go = true; f.Close(); } };
             yes.Click += (s, e) => { go = true; f.Close(); };
+            no.Click += (s, e) => f.Close();
             f.FormClosed += (s, e) => { t.Stop(); if (go) Do(a); else tray.ShowBalloonTip(2000, "ネコおきてる", "やめました", ToolTipIcon.None); };
             if (samplePath != null)
             {
