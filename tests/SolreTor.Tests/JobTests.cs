@@ -24,6 +24,7 @@ namespace SolreTor.Tests
         public static readonly Type P = typeof(Logic).Assembly.GetType("SolreTor.Program");
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "solretor-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string Settings = Path.Combine(Dir, "SolreTor", "settings.txt");
+        static readonly string ErrFile = Path.Combine(Dir, "stderr.txt");
         public readonly Thread Main;
         readonly FileStream err;
 
@@ -34,7 +35,7 @@ namespace SolreTor.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(Settings));
             File.WriteAllLines(Settings, new[] { "display=0", "battery=0" });
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir);
-            err = new FileStream(Path.Combine(Dir, "stderr.txt"), FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+            err = new FileStream(ErrFile, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
             dup2((int)err.SafeFileHandle.DangerousGetHandle(), 2);
             Main = new Thread(() => P.GetMethod("Main", Any).Invoke(null, new object[] { new string[0] })) { IsBackground = true };
             Main.SetApartmentState(ApartmentState.STA);
@@ -45,7 +46,7 @@ namespace SolreTor.Tests
         public static T Get<T>(string name) { return (T)P.GetField(name, Any).GetValue(null); }
         public static object Call(string name, params object[] args) { return P.GetMethod(name, Any).Invoke(null, args); }
         public static NotifyIcon Tray { get { return Get<NotifyIcon>("tray"); } }
-        public static string Log { get { using (var r = new StreamReader(new FileStream(Path.Combine(Dir, "stderr.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd(); } }
+        public static string Log { get { using (var r = new StreamReader(new FileStream(ErrFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd(); } }
 
         public static void Ui(Action a) { Ui(() => { a(); return 0; }); }
         public static T Ui<T>(Func<T> f)
@@ -137,12 +138,13 @@ namespace SolreTor.Tests
         [Fact]
         public void LeftClickToggles()
         {
-            MethodInfo click = typeof(NotifyIcon).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
-            Ui(() => click.Invoke(Tray, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
+            MethodInfo onClick = typeof(NotifyIcon).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            Action click = () => Ui(() => onClick.Invoke(Tray, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
+            click();
             Assert.Equal(Normal, Tip);
             Assert.Equal(Logic.ES_CONTINUOUS, State());
             Assert.True(Balloon("ふつうに戻しました"));
-            Ui(() => click.Invoke(Tray, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
+            click();
             Assert.Equal(0x80000001u, State());
             Assert.True(Balloon("おきてます（スリープしません）"));
         }
