@@ -35,7 +35,7 @@ namespace SolreTor
 
         static void Trim()
         {
-            try { SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); }
+            try { SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); }
             catch (Exception) { }
         }
 
@@ -114,7 +114,7 @@ namespace SolreTor
             ToolStripMenuItem apps = new ToolStripMenuItem("📦 このアプリが終わるまでおきてる");
             var procs = Process.GetProcesses().Where(p =>
             {
-                try { return p.MainWindowHandle != IntPtr.Zero && p.MainWindowTitle.Length > 0 && p.Id != System.Diagnostics.Process.GetCurrentProcess().Id; }
+                try { return p.MainWindowHandle != IntPtr.Zero && p.MainWindowTitle.Length > 0 && p.Id != Process.GetCurrentProcess().Id; }
                 catch (Exception) { return false; }
             }).OrderBy(p => p.ProcessName).Take(25);
             foreach (var pr in procs)
@@ -139,12 +139,12 @@ namespace SolreTor
             m.Items.Add(new ToolStripMenuItem("画面も消さない", null, (s, e) => { display = !display; if (on) Set(true, until, app); else Save(); }) { Checked = display });
             m.Items.Add(new ToolStripMenuItem("電池が20%を切ったら、ふつうに戻す", null, (s, e) => { battery = battery > 0 ? 0 : 20; Save(); }) { Checked = battery > 0 });
             m.Items.Add(new ToolStripMenuItem("Windowsの起動時に開く", null, (s, e) => SetStartup(!IsStartup())) { Checked = IsStartup() });
-            m.Items.Add("♥ ハナソフトを応援する", null, (s, e) => { try { System.Diagnostics.Process.Start("https://vendor.example/awake/#support"); } catch (Exception) { } });
+            m.Items.Add("♥ ハナソフトを応援する", null, (s, e) => { try { Process.Start("https://vendor.example/awake/#support"); } catch (Exception) { } });
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add("終わる", null, (s, e) => { Set(false, null, null); tray.Visible = false; Application.Exit(); });
         }
 
-        static void WatchApp(System.Diagnostics.Process p, string title)
+        static void WatchApp(Process p, string title)
         {
             Set(true, null, title);
             new Thread(delegate ()
@@ -211,7 +211,7 @@ namespace SolreTor
             {
                 if (a == 1) SetSuspendState(false, false, false);
                 else if (a == 2) SetSuspendState(true, false, false);
-                else if (a == 3) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("shutdown.exe", "/s /t 0") { CreateNoWindow = true, UseShellExecute = false });
+                else if (a == 3) Process.Start(new ProcessStartInfo("shutdown.exe", "/s /t 0") { CreateNoWindow = true, UseShellExecute = false });
             }
             catch (Exception) { tray.ShowBalloonTip(3000, "ネコおきてる", "できませんでした", ToolTipIcon.Warning); }
         }
@@ -250,7 +250,7 @@ namespace SolreTor
         static int battery = 20;
 
         // 電力の状態が変わったとき
-        static void OnPower(object s, Microsoft.Win32.PowerModeChangedEventArgs e)
+        static void OnPower(object s, PowerModeChangedEventArgs e)
         {
             if (!on) return;
             PowerStatus p = SystemInformation.PowerStatus;
@@ -324,7 +324,7 @@ namespace SolreTor
                 tray.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) Toggle(); };
                 tray.ContextMenuStrip = Menu();
                 endTimer.Tick += (s, e) => { endTimer.Stop(); if (until.HasValue && DateTime.Now >= until.Value.AddSeconds(-1)) { int x = Logic.AfterApplies(after, until, app) ? after : 0; Set(false, null, null); tray.ShowBalloonTip(3000, "ネコおきてる", "時間になったので、ふつうに戻しました", ToolTipIcon.None); Finish(x); } else if (until.HasValue) { endTimer.Interval = Logic.TimerMs(until.Value, DateTime.Now); endTimer.Start(); } };
-                Microsoft.Win32.SystemEvents.PowerModeChanged += OnPower;
+                SystemEvents.PowerModeChanged += OnPower;
                 ui = new WindowsFormsSynchronizationContext();
                 new Thread(() =>
                 {
@@ -335,7 +335,7 @@ namespace SolreTor
                 else if (!args.Contains("--tray")) ui.Post(_ => { Set(true, null, null); tray.ShowBalloonTip(4000, "ネコおきてる", "おきてます。右下のネコを押すと、ふつうに戻ります（右クリックで時間を決める）", ToolTipIcon.None); }, null);
                 ui.Post(_ => Trim(), null);
                 Application.Run();
-                Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPower;
+                SystemEvents.PowerModeChanged -= OnPower;
                 SetThreadExecutionState(0x80000000);
                 tray.Dispose();
             }
