@@ -336,7 +336,7 @@ namespace SolreTor
                 ui.Post(_ => Trim(), null);
                 Application.Run();
                 SystemEvents.PowerModeChanged -= OnPower;
-                SetThreadExecutionState(0x80000000);
+                SetThreadExecutionState(Logic.ES_CONTINUOUS);
                 tray.Dispose();
             }
         }
