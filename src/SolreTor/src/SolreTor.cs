@@ -106,9 +106,8 @@ namespace SolreTor
             int[] mins = { 30, 60, 120, 240 };
             foreach (int mm in mins)
             {
-                int keep = mm;
-                string name = keep < 60 ? keep + "分" : (keep / 60) + "時間";
-                m.Items.Add(new ToolStripMenuItem("⏱ " + name + "だけおきてる", null, (s, e) => Set(true, DateTime.Now.AddMinutes(keep), null)));
+                string name = mm < 60 ? mm + "分" : (mm / 60) + "時間";
+                m.Items.Add(new ToolStripMenuItem("⏱ " + name + "だけおきてる", null, (s, e) => Set(true, DateTime.Now.AddMinutes(mm), null)));
             }
             m.Items.Add(new ToolStripMenuItem("🕘 時間・時刻を決める…（例: 25分、18:30）", null, (s, e) => AskTime()));
             ToolStripMenuItem apps = new ToolStripMenuItem("📦 このアプリが終わるまでおきてる");
@@ -119,9 +118,8 @@ namespace SolreTor
             }).OrderBy(p => p.ProcessName).Take(25);
             foreach (var pr in procs)
             {
-                Process captured = pr;
-                string title = captured.MainWindowTitle.Length > 40 ? captured.MainWindowTitle.Substring(0, 40) + "…" : captured.MainWindowTitle;
-                apps.DropDownItems.Add(title + "（" + captured.ProcessName + "）", null, (s, e) => WatchApp(captured, title));
+                string title = pr.MainWindowTitle.Length > 40 ? pr.MainWindowTitle.Substring(0, 40) + "…" : pr.MainWindowTitle;
+                apps.DropDownItems.Add(title + "（" + pr.ProcessName + "）", null, (s, e) => WatchApp(pr, title));
             }
             if (apps.DropDownItems.Count == 0) apps.Enabled = false;
             m.Items.Add(apps);
@@ -232,7 +230,7 @@ namespace SolreTor
             })
             {
                 Label l = new Label { Text = "どれだけ？（例: 25分、1時間30分、18:30、23時）", AutoSize = true, Location = new Point(12, 12) };
-                TextBox t = new TextBox { Location = new Point(12, 38), Width = 276, Text = (DateTime.Now.AddHours(1.0)).ToString("H:00") };
+                TextBox t = new TextBox { Location = new Point(12, 38), Width = 276, Text = DateTime.Now.AddHours(1).ToString("H:00") };
                 Button ok = new Button { Text = "決める", Location = new Point(132, 72), Width = 75, DialogResult = DialogResult.OK };
                 Button no = new Button { Text = "やめる", Location = new Point(213, 72), Width = 75, DialogResult = DialogResult.Cancel };
                 Label err = new Label { ForeColor = Color.Firebrick, AutoSize = true, Location = new Point(12, 76) };
