@@ -145,7 +145,7 @@ namespace SolreTor
         static void WatchApp(Process p, string title)
         {
             Set(true, null, title);
-            new Thread(delegate ()
+            new Thread(() =>
             {
                 try { p.WaitForExit(); } catch (Exception) { }
                 ui.Post(_ =>
@@ -321,7 +321,7 @@ namespace SolreTor
                 tray = new NotifyIcon { Visible = true, Icon = iconOff };
                 tray.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) Toggle(); };
                 tray.ContextMenuStrip = Menu();
-                endTimer.Tick += (s, e) => { endTimer.Stop(); if (until.HasValue && DateTime.Now >= until.Value.AddSeconds(-1)) { int x = Logic.AfterApplies(after, until, app) ? after : 0; Set(false, null, null); tray.ShowBalloonTip(3000, "ネコおきてる", "時間になったので、ふつうに戻しました", ToolTipIcon.None); Finish(x); } else if (until.HasValue) { endTimer.Interval = Logic.TimerMs(until.Value, DateTime.Now); endTimer.Start(); } };
+                endTimer.Tick += (s, e) => { endTimer.Stop(); if (until.HasValue && DateTime.Now >= until.Value.AddSeconds(-1)) { int a = Logic.AfterApplies(after, until, app) ? after : 0; Set(false, null, null); tray.ShowBalloonTip(3000, "ネコおきてる", "時間になったので、ふつうに戻しました", ToolTipIcon.None); Finish(a); } else if (until.HasValue) { endTimer.Interval = Logic.TimerMs(until.Value, DateTime.Now); endTimer.Start(); } };
                 SystemEvents.PowerModeChanged += OnPower;
                 ui = new WindowsFormsSynchronizationContext();
                 new Thread(() =>
