@@ -20,7 +20,7 @@ namespace SolreTor
             return on ? (ES_CONTINUOUS | ES_SYSTEM_REQUIRED | (display ? ES_DISPLAY_REQUIRED : 0)) : ES_CONTINUOUS;
         }
 
-        /// <summary>「20」「20:30」を、今以降の最初のその時刻にする」</summary>
+        /// <summary>「20」「20:30」を、今以降の最初のその時刻にする</summary>
         public static DateTime? NextTime(string text, DateTime now)
         {
             var t = (text ?? "").Normalize(NormalizationForm.FormKC).Trim();
@@ -33,7 +33,7 @@ namespace SolreTor
             return d <= now ? d.AddDays(1) : d;
         }
 
-        /// <summary>「2時間」「30分」「20」→ その長さ後。1分以上7日以下」</summary>
+        /// <summary>「2時間」「30分」「20」→ その長さ後。1分以上7日以下</summary>
         public static DateTime? Until(string text, DateTime now)
         {
             var t = (text ?? "").Normalize(NormalizationForm.FormKC).Replace(" ", "").Trim();
@@ -60,20 +60,20 @@ namespace SolreTor
                    + " まで、おきてる（あと" + rest + "）";
         }
 
-        /// <summary>バッテリー設定%を下回ったら切る。source=Battery && 現在%＜設定値 のときのみ。」</summary>
+        /// <summary>バッテリー設定%を下回ったら切る。source=Battery && 現在%＜設定値 のときのみ。</summary>
         public static bool BatteryStop(bool onBattery, float percent, int limit)
         {
             return limit > 0 && onBattery && percent >= 0 && (percent * 100f) < limit;
         }
 
-        /// <summary>終わったら動作の文言。0=何もしない、1=スリープ、2=休止状態、3=シャットダウン」</summary>
+        /// <summary>終わったら動作の文言。0=何もしない、1=スリープ、2=休止状態、3=シャットダウン</summary>
         public static string AfterLabel(int a)
         {
             if (a <= 0 || a >= AFTER.Length) return "";
             return "→ 終わったら" + AFTER[a];
         }
 
-        /// <summary>終わったら動作が効くのは、時刻かアプリで終わりがあるときだけ」</summary>
+        /// <summary>終わったら動作が効くのは、時刻かアプリで終わりがあるときだけ</summary>
         public static bool AfterApplies(int a, DateTime? until, string app)
         {
             return a > 0 && (until != null || app != null);
@@ -85,7 +85,7 @@ namespace SolreTor
             return "あと " + Math.Max(0, sec) + " 秒で" + (a > 0 && a < AFTER.Length ? AFTER[a] : "") + "します";
         }
 
-        /// <summary>終わりまでのタイマー間隔（ミリ秒）。1秒以上、int に収まる範囲」</summary>
+        /// <summary>終わりまでのタイマー間隔（ミリ秒）。1秒以上、int に収まる範囲</summary>
         public static int TimerMs(DateTime until, DateTime now)
         {
             double ms = (until - now).TotalMilliseconds;
